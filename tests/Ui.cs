@@ -1,0 +1,59 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace FillOnce.Tests
+{
+    // Drives the program's own forms on the display: starts MainForm as the start does, pumps its
+    // messages, and reads its menus and page.
+    static class Ui
+    {
+        public static bool Pump(Func<bool> until, int ms = 8000)
+        {
+            var w = Stopwatch.StartNew();
+            while (w.ElapsedMilliseconds < ms)
+            {
+                Application.DoEvents();
+                if (until()) return true;
+                Thread.Sleep(20);
+            }
+            return until();
+        }
+
+        public static MainForm Start(params object[] settings)
+        {
+            Config.Load();
+            Config.Set("install_declined", true);
+            Config.Set("walkthrough_done", true);
+            for (int i = 0; i + 1 < settings.Length; i += 2) Config.Set((string)settings[i], settings[i + 1]);
+            Config.Save();
+            var f = new MainForm();
+            f.Show();
+            Pump(() => PageOf(f).Lines.Count > 0);
+            return f;
+        }
+
+        public static Page PageOf(Form f) { return f.Controls.OfType<Page>().First(); }
+
+        public static string[] Texts(Form f)
+        {
+            return PageOf(f).Lines.Select(l => l.Kind == "field" ? l.Number + " " + l.Field.Label + " " + l.Field.Display(true)
+                                              : l.Kind == "actions" ? string.Join(" | ", l.Spans.Select(s => s.Text)) : l.Text)
+                             .ToArray();
+        }
+
+        public static ToolStripMenuItem Menu(Form f, params string[] path)
+        {
+            ToolStripItemCollection items = f.MainMenuStrip.Items;
+            ToolStripMenuItem item = null;
+            foreach (string p in path)
+            {
+                item = items.OfType<ToolStripMenuItem>().First(i => i.Text == p);
+                items = item.DropDownItems;
+            }
+            return item;
+        }
+    }
+}
