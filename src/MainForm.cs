@@ -444,7 +444,7 @@ namespace FillOnce
                     List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
                     if (f != null) foreach (Dictionary<string, object> x in f) list.Add(x);
                     forms = list;
-                    BeginInvoke(new Action(RebuildNewCustomerMenu));
+                    BeginInvoke(new Action(() => { RebuildNewCustomerMenu(); Render(); }));
                 }
                 pollTick++;
 

@@ -86,6 +86,7 @@ namespace FillOnce.Tests
             var f = Ui.Start();
             Ui.Menu(f, "&Help", "Open &log folder").PerformClick();
             Assert.True(Ui.Pump(() => Xdotool("search --name " + Config.Dir).Length > 0));
+            Xdotool("search --name " + Config.Dir + " windowkill");
             f.Close();
         }
 

@@ -35,6 +35,38 @@ namespace FillOnce.Tests
             return f;
         }
 
+        // Runs step on the first open form of type T at every tick until it returns true: for
+        // dialogs that the program shows modally.
+        public static void WhenShown<T>(Func<T, bool> step) where T : Form
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (T form in Application.OpenForms.OfType<T>().Where(f => f.Visible).ToList())
+                    if (step(form)) { timer.Dispose(); return; }
+            };
+            timer.Start();
+        }
+
+        // Closes the message box that the program shows, wherever it is.
+        public static void CloseMessageBoxes()
+        {
+            WhenShown<Form>(f => { if (f.GetType().Name != "MessageBoxForm") return false; f.Close(); return true; });
+        }
+
+        public static T Child<T>(Control parent, Func<T, bool> which) where T : Control
+        {
+            foreach (Control c in parent.Controls)
+            {
+                if (c is T && which((T)c)) return (T)c;
+                T inner = Child(c, which);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        public static string Status(Form f) { return f.Controls.OfType<StatusStrip>().First().Items[0].Text; }
+
         public static Page PageOf(Form f) { return f.Controls.OfType<Page>().First(); }
 
         public static string[] Texts(Form f)
