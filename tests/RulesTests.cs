@@ -103,8 +103,11 @@ namespace FillOnce.Tests
         [Fact]
         public void ApiThrowsTheServersErrorTextAndStatus()
         {
+            var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
             var listener = new HttpListener();
-            int port = new Random().Next(20000, 30000);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             new Thread(() =>

@@ -193,6 +193,9 @@ namespace FillOnce.Tests
         public void ScannedFormBecomesADealTypeWithoutTheUntickedField()
         {
             Api desk = fx.Desk(fx.NewDealership("Scan Motors"));
+            var f = StartConnected(desk);
+            Ui.Pump(() => Ui.Texts(f)[0].StartsWith("Scan Motors"));
+            // Shown after the main window, so that it lies on top of it.
             var form = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0), Size = new Size(360, 300), BackColor = Color.White, TopMost = true };
             int y = 10;
             foreach (string name in new[] { "First Name:", "Cell Phone:", "Favorite Color:" })
@@ -201,8 +204,6 @@ namespace FillOnce.Tests
                 y += 80;
             }
             form.Show();
-            var f = StartConnected(desk);
-            Ui.Pump(() => Ui.Texts(f)[0].StartsWith("Scan Motors"));
 
             string[] listed = null;
             Ui.WhenShown<ScanFormDialog>(d =>
