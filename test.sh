@@ -14,11 +14,13 @@ dotnet build -nologo -v q tests/FillOnce.Tests.csproj
 RUNNER=$(find "$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: //')/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe)
 if [ -z "$DISPLAY" ]; then
     Xvfb :98 -screen 0 1280x1024x24 >/dev/null 2>&1 &
-    trap "kill $!" EXIT
+    XVFB=$!
     export DISPLAY=:98
     sleep 1
 fi
 # The tests run in a home of their own, so settings, logs, registry and desktop start empty.
-export HOME="$(mktemp -d)" LD_LIBRARY_PATH="$PWD/stubs/user32" PATH="$PWD/stubs/bin:$PATH"
+TESTHOME="$(mktemp -d)"
+trap "rm -rf '$TESTHOME'; ${XVFB:+kill $XVFB}" EXIT
+export HOME="$TESTHOME" LD_LIBRARY_PATH="$PWD/stubs/user32" PATH="$PWD/stubs/bin:$PATH"
 export UIA_FOCUS_FEED="$HOME/focus.feed"
 mono "$RUNNER" tests/bin/Debug/net48/FillOnce.Tests.dll -noshadow

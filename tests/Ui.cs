@@ -22,8 +22,11 @@ namespace FillOnce.Tests
             return until();
         }
 
+        // Starts MainForm as the only one: hotkeys and the focus feed go to every MainForm still
+        // open, such as one left behind by a failed test.
         public static MainForm Start(params object[] settings)
         {
+            foreach (var left in Application.OpenForms.OfType<MainForm>().ToList()) left.Close();
             Config.Load();
             Config.Set("install_declined", true);
             Config.Set("walkthrough_done", true);

@@ -154,6 +154,7 @@ static void *hotkey_thread(void *arg)
 {
     struct pollfd p;
     XEvent ev;
+    char keys[32];
     int i;
     (void)arg;
     p.fd = ConnectionNumber(dpy);
@@ -163,6 +164,11 @@ static void *hotkey_thread(void *arg)
         pthread_mutex_lock(&mu);
         if (quitting) break;
         release_spares(1000);
+        /* A released key is seen here: its KeyRelease goes to the focused window once the
+         * keyboard is ungrabbed below. */
+        XQueryKeymap(dpy, keys);
+        for (i = 0; i < 256; i++)
+            if (!(keys[i / 8] & (1 << (i % 8)))) key_down[i] = 0;
         while (XPending(dpy)) {
             XNextEvent(dpy, &ev);
             if (ev.type == MappingNotify) { XRefreshKeyboardMapping(&ev.xmapping); continue; }
@@ -172,6 +178,9 @@ static void *hotkey_thread(void *arg)
                 if (hk[i].kc == ev.xkey.keycode &&
                     (ev.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask)) == hk[i].xmods) {
                     if (!(hk[i].norepeat && key_down[hk[i].kc])) post_hotkey(&hk[i]);
+                    /* The grab would hold the keyboard until the key is released, and what
+                     * the program types meanwhile would be lost. */
+                    XUngrabKeyboard(dpy, ev.xkey.time);
                     break;
                 }
             key_down[ev.xkey.keycode] = 1;
@@ -283,9 +292,15 @@ __attribute__((destructor)) static void unload(void)
     pthread_join(reader, NULL);
 }
 
+/* A key may still be held from the hotkey that started the typing (Ctrl+Alt+0 before a value
+ * with a 0): it is let go first, or the X server takes the new press for the one it has. */
 static void fake(KeyCode kc, int down)
 {
-    if (kc) XTestFakeKeyEvent(dpy, kc, down, CurrentTime);
+    char keys[32];
+    if (!kc) return;
+    XQueryKeymap(dpy, keys);
+    if (down && (keys[kc / 8] & (1 << (kc % 8)))) XTestFakeKeyEvent(dpy, kc, False, CurrentTime);
+    XTestFakeKeyEvent(dpy, kc, down, CurrentTime);
 }
 
 static unsigned high_surrogate;
