@@ -147,6 +147,18 @@ namespace FillOnce.Tests
 
             desk.Delete("/api/sessions/" + id);
             Assert.True(Ui.Pump(() => Ui.Texts(f)[0] == "Follow Motors · Waiting for a customer"));
+
+            desk.Post("/api/sessions/quick", new Dictionary<string, object> { { "text", "first name Ann" } });
+            Assert.True(Ui.Pump(() => Ui.Texts(f).Contains("1 First name Ann")));
+            Ui.WhenShown<Form>(box =>
+            {
+                Button yes = box.GetType().Name == "MessageBoxForm" ? Ui.Child<Button>(box, b => b.Text.Replace("&", "") == "Yes") : null;
+                if (yes != null) yes.PerformClick();
+                return yes != null;
+            });
+            Ui.Menu(f, "&Edit", "&Delete this customer now").PerformClick();
+            Assert.True(Ui.Pump(() => Ui.Texts(f)[0] == "Follow Motors · Waiting for a customer"));
+            Assert.True(J.Bool(desk.Get("/api/sessions/current?since=-1&id=") as Dictionary<string, object>, "none"));
             f.Close();
         }
 
