@@ -298,8 +298,10 @@ static void fake(KeyCode kc, int down)
 {
     char keys[32];
     if (!kc) return;
-    XQueryKeymap(dpy, keys);
-    if (down && (keys[kc / 8] & (1 << (kc % 8)))) XTestFakeKeyEvent(dpy, kc, False, CurrentTime);
+    if (down) {
+        XQueryKeymap(dpy, keys);
+        if (keys[kc / 8] & (1 << (kc % 8))) XTestFakeKeyEvent(dpy, kc, False, CurrentTime);
+    }
     XTestFakeKeyEvent(dpy, kc, down, CurrentTime);
 }
 
