@@ -17,7 +17,7 @@ namespace FillOnce
 
         public static string Str(Dictionary<string, object> d, string key)
         {
-            return Convert.ToString(Value(d, key), CultureInfo.InvariantCulture) ?? "";
+            return Convert.ToString(Value(d, key), CultureInfo.InvariantCulture);
         }
 
         public static int Int(Dictionary<string, object> d, string key)

@@ -103,10 +103,7 @@ namespace FillOnce.Tests
         [Fact]
         public void ApiThrowsTheServersErrorTextAndStatus()
         {
-            var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = ServerFixture.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();

@@ -38,7 +38,7 @@ namespace FillOnce.Tests
             return f;
         }
 
-        // Runs step on the first open form of type T at every tick until it returns true: for
+        // Runs step on each open form of type T at every tick until it returns true: for
         // dialogs that the program shows modally.
         public static void WhenShown<T>(Func<T, bool> step) where T : Form
         {
