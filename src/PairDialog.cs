@@ -42,9 +42,10 @@ namespace FillOnce
             Controls.Add(close);
             AcceptButton = close;
 
-            // The QR is downloaded in the background so the dialog opens right away. It stays
-            // usable even if the image never arrives.
-            ThreadPool.QueueUserWorkItem(delegate
+            // The QR is downloaded in the background once the window exists, so the dialog opens
+            // right away and the answer has a window to go to. It stays usable even if the image
+            // never arrives.
+            Load += delegate { ThreadPool.QueueUserWorkItem(delegate
             {
                 try
                 {
@@ -58,7 +59,7 @@ namespace FillOnce
                     // phone can still be paired by typing the code.
                     BeginInvoke(new Action(delegate { how.Text = "Couldn't load the QR image (" + ex.Message + "). Type the code instead."; }));
                 }
-            });
+            }); };
         }
     }
 }

@@ -123,15 +123,31 @@ namespace FillOnce.Tests
         }
 
         [Fact]
-        public void PairDialogShowsTheCodeAndTheQrImage()
+        public void PairAPhoneShowsTheCodeAndTheQrImageEachTime()
         {
             Api desk = fx.Desk(fx.NewDealership("Pair Motors"));
-            var me = desk.Get("/api/me") as Dictionary<string, object>;
-            var d = new PairDialog(desk, me);
-            d.Show();
-            Assert.True(Ui.Pump(() => Ui.Child<PictureBox>(d, p => true).Image != null));
-            Assert.NotNull(Ui.Child<Label>(d, l => l.Text == J.Str(me, "pair_code")));
-            d.Close();
+            string code = J.Str(desk.Get("/api/me") as Dictionary<string, object>, "pair_code");
+            var f = StartConnected(desk);
+            Assert.True(Ui.Pump(() => Ui.Texts(f)[1].Contains("Pair a phone: " + code)));
+            // A quick answer used to arrive before the dialog's window existed, so open it several times.
+            for (int i = 0; i < 5; i++)
+            {
+                Image qr = null;
+                Label shown = null;
+                var wait = Stopwatch.StartNew();
+                Ui.WhenShown<PairDialog>(d =>
+                {
+                    qr = Ui.Child<PictureBox>(d, p => true).Image;
+                    shown = Ui.Child<Label>(d, l => l.Text == code);
+                    if (qr == null && wait.ElapsedMilliseconds < 8000) return false;
+                    d.Close();
+                    return true;
+                });
+                Ui.Menu(f, "&File", "&Pair a phone (QR code)…").PerformClick();
+                Assert.NotNull(qr);
+                Assert.NotNull(shown);
+            }
+            f.Close();
         }
 
         [Fact]
