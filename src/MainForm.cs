@@ -426,7 +426,7 @@ namespace FillOnce
                 Config.Set("server_url", api.BaseUrl); Config.Set("device_token", api.Token);
                 Config.Save();
                 Log.Write("Connected to " + api.BaseUrl);
-                customer = null; lastVersion = -1; lastCustomerId = "";
+                me = null; customer = null; lastVersion = -1; lastCustomerId = "";
                 if (poller != null) poller.Dispose();
                 poller = new Timer(delegate { Poll(); }, null, 0, 2000);
             }

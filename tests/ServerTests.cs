@@ -151,6 +151,25 @@ namespace FillOnce.Tests
         }
 
         [Fact]
+        public void ConnectingToAnotherDealershipShowsItsNameAndCodeAtOnce()
+        {
+            var f = StartConnected(fx.Desk(fx.NewDealership("First Motors")));
+            Assert.True(Ui.Pump(() => Ui.Texts(f)[0].StartsWith("First Motors")));
+            Api other = fx.Desk(fx.NewDealership("Second Motors"));
+            string code = J.Str(other.Get("/api/me") as Dictionary<string, object>, "pair_code");
+            Ui.WhenShown<ConnectDialog>(d =>
+            {
+                if (!d.Modal) return false;
+                d.Controls.OfType<TextBox>().ToArray()[1].Text = code;
+                d.Controls.OfType<Button>().First(b => b.Text == "Connect").PerformClick();
+                return true;
+            });
+            Ui.Menu(f, "&File", "&Connect to server…").PerformClick();
+            Assert.True(Ui.Pump(() => Ui.Texts(f)[0].StartsWith("Second Motors") && Ui.Texts(f)[1].Contains("Pair a phone: " + code)));
+            f.Close();
+        }
+
+        [Fact]
         public void MainFormFollowsTheDesksCustomerUntilItIsDeleted()
         {
             Api desk = fx.Desk(fx.NewDealership("Follow Motors"));
