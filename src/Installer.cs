@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -74,7 +75,9 @@ namespace FillOnce
             }
         }
 
-        // Removes the copy and its entries; the settings file in Config.Dir stays.
+        // Removes the copy and its entries; the settings file in Config.Dir stays. The Run value and
+        // the entries go at once. Windows doesn't delete a running exe, so the copy's folder is left
+        // to the command processor, which removes it a few seconds after the program has closed.
         public static void Uninstall()
         {
             StartsWithWindows = false;
@@ -82,7 +85,9 @@ namespace FillOnce
             {
                 if (dir.Length > 0) File.Delete(Path.Combine(dir, "FillOnce.url"));
             }
-            if (Directory.Exists(InstallDir)) Directory.Delete(InstallDir, true);
+            if (Directory.Exists(InstallDir))
+                Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 3 /nobreak >nul & rd /s /q \"" + InstallDir + "\"")
+                              { UseShellExecute = false, CreateNoWindow = true });
         }
     }
 }

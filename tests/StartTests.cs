@@ -74,9 +74,10 @@ namespace FillOnce.Tests
             Installer.StartsWithWindows = true;
 
             Installer.Uninstall();
-            Assert.False(File.Exists(Installer.ExePath));
             Assert.False(File.Exists(desktop));
             Assert.False(Installer.StartsWithWindows);
+            // The folder is left to the command processor, which removes it a few seconds later.
+            Assert.True(Ui.Pump(() => !Directory.Exists(Path.GetDirectoryName(Installer.ExePath)), 10000));
             Assert.True(File.Exists(Path.Combine(Config.Dir, "settings.json")));
         }
 
