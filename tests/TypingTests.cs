@@ -117,6 +117,9 @@ namespace FillOnce.Tests
                     focus("Edit\tCell Phone *\t555-0199");
                     focus("Edit\tCell Phone (mobile)\t");
                     AssertTyped("555-0100555-0100", t.First);
+                    // A box without a name of its own is named by the element that labels it.
+                    focus("Edit\t\t\tlabel=Cell Phone");
+                    AssertTyped("555-0100555-0100555-0100", t.First);
                 }
             }
             finally

@@ -4,7 +4,9 @@
 // another program, with TAB-separated fields:
 //   control type, name [, value [, flags]]
 // A value column (even empty) means the element supports ValuePattern. Flags are
-// comma-separated: password, readonly, pid=N (ProcessId, otherwise 0).
+// comma-separated: password, readonly, pid=N (ProcessId, otherwise 0), label=TEXT (LabeledBy: an
+// element named TEXT), help=TEXT (HelpText), id=TEXT (AutomationId). The element's runtime id
+// follows its control type, name and flags, so the same line again is the same box.
 // Only the members FillOnce uses are here.
 using System.Collections.Generic;
 using System.IO;
@@ -62,6 +64,7 @@ namespace System.Windows.Automation
         public readonly AutomationElementInformation Current = new AutomationElementInformation();
         readonly int[] runtimeId;
         readonly ValuePattern value; // null when the feed line has no value column
+        readonly AutomationElement labeledBy; // null without a label= flag
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
 
         // Parses one feed line (see the top of this file).
@@ -79,10 +82,13 @@ namespace System.Windows.Automation
                     if (w == "password") Current.IsPassword = true;
                     else if (w == "readonly") readOnly = true;
                     else if (w.StartsWith("pid=") && int.TryParse(w.Substring(4), out pid)) Current.ProcessId = pid;
+                    else if (w.StartsWith("label=")) labeledBy = new AutomationElement("Text\t" + w.Substring(6));
+                    else if (w.StartsWith("help=")) Current.HelpText = w.Substring(5);
+                    else if (w.StartsWith("id=")) Current.AutomationId = w.Substring(3);
                 }
             if (f.Length > 2) { value = new ValuePattern(); value.Current.Value = f[2]; value.Current.IsReadOnly = readOnly; }
 
-            string key = Current.ControlType.ProgrammaticName + "\t" + Current.Name;
+            string key = Current.ControlType.ProgrammaticName + "\t" + Current.Name + "\t" + (f.Length > 3 ? f[3] : "");
             int id;
             lock (ids) { if (!ids.TryGetValue(key, out id)) ids[key] = id = ids.Count + 1; }
             runtimeId = new[] { 42, id };
@@ -90,8 +96,8 @@ namespace System.Windows.Automation
 
         public int[] GetRuntimeId() { return (int[])runtimeId.Clone(); }
 
-        // LabeledBy is the only property asked for, and the feed has no labels.
-        public object GetCurrentPropertyValue(AutomationProperty property) { return null; }
+        // LabeledBy is the only property asked for.
+        public object GetCurrentPropertyValue(AutomationProperty property) { return property == LabeledByProperty ? labeledBy : null; }
 
         public bool TryGetCurrentPattern(AutomationPattern pattern, out object patternObject)
         {
