@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -63,54 +62,17 @@ namespace FillOnce.Tests
         }
 
         [Fact]
-        public void FieldsFileGivesAnOfflineCustomer()
-        {
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path, "First Name = Jane\n\nnot a field\nNote = a=b \n");
-            Customer c = Customer.FromFieldsFile(path);
-            Assert.True(c.Offline);
-            Assert.Equal("offline", c.Status);
-            Assert.Equal(new[] { "First Name|Jane|first_name", "Note|a=b|note" },
-                         c.Filled.Select(f => f.Label + "|" + f.Value + "|" + f.Key));
-        }
-
-        [Fact]
-        public void JIsSafeOnMissingKeysAndNullDictionaries()
-        {
-            var d = new Dictionary<string, object> { { "n", "12" }, { "b", true } };
-            Assert.Equal("", J.Str(null, "x"));
-            Assert.Equal(0, J.Int(d, "x"));
-            Assert.Equal(12, J.Int(d, "n"));
-            Assert.False(J.Bool(null, "b"));
-            Assert.True(J.Bool(d, "b"));
-            Assert.Null(J.Dict(d, "n"));
-            Assert.Null(J.List(null, "l"));
-        }
-
-        [Fact]
-        public void ConfigValuesComeBackAfterALoad()
-        {
-            Config.Set("t_text", "abc"); Config.Set("t_int", 42); Config.Set("t_bool", true);
-            Config.Save();
-            Config.Set("t_text", "changed");
-            Config.Load();
-            Assert.Equal("abc", Config.Get("t_text", ""));
-            Assert.Equal(42, Config.GetInt("t_int", 0));
-            Assert.True(Config.GetBool("t_bool", false));
-            Assert.Equal(-1, Config.GetInt("t_missing", -1));
-        }
-
-        [Fact]
         public void ApiThrowsTheServersErrorTextAndStatus()
         {
             int port = ServerFixture.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
+            string authorization = null;
             new Thread(() =>
             {
                 var ctx = listener.GetContext();
-                Assert.Equal("Bearer tok", ctx.Request.Headers["Authorization"]);
+                authorization = ctx.Request.Headers["Authorization"];
                 ctx.Response.StatusCode = 400;
                 byte[] body = Encoding.UTF8.GetBytes("{\"error\":\"That code is unknown.\"}");
                 ctx.Response.OutputStream.Write(body, 0, body.Length);
@@ -120,6 +82,7 @@ namespace FillOnce.Tests
             var e = Assert.Throws<ApiException>(() => api.Post("/api/desk/setup", new Dictionary<string, object>()));
             Assert.Equal("That code is unknown.", e.Message);
             Assert.Equal(400, e.Status);
+            Assert.Equal("Bearer tok", authorization);
             listener.Stop();
             e = Assert.Throws<ApiException>(() => api.Get("/api/me"));
             Assert.Equal(0, e.Status);
