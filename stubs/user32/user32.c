@@ -1,9 +1,9 @@
 /* user32.c - a stand-in for Windows' user32.dll on X11, for running the program under Mono
  * on Linux. Mono loads it as libuser32.so for [DllImport("user32.dll")] when its folder is on
- * LD_LIBRARY_PATH. It implements only the nine functions src/Native.cs declares: keystrokes go
- * out through XTest, hotkeys are passive key grabs on the root window that a background thread
- * turns into WM_HOTKEY messages posted to the Mono Windows Forms window, and key states come
- * from the X server.
+ * LD_LIBRARY_PATH. It implements only ten functions: the nine src/Native.cs declares, and
+ * VkKeyScanW for Mono. Keystrokes go out through XTest, hotkeys are passive key grabs on the
+ * root window that a background thread turns into WM_HOTKEY messages posted to the Mono Windows
+ * Forms window, and key states come from the X server.
  *
  * Build: gcc -shared -fPIC -O2 -o libuser32.so user32.c -lX11 -lXtst -lpthread
  */
