@@ -579,6 +579,9 @@ namespace FillOnce
 
         void Render()
         {
+            // The next and suggested lines stay on the same fields of the customer shown now, and go
+            // with a customer that is gone.
+            page.NextField = Current(page.NextField); page.Suggested = Current(page.Suggested);
             List<Line> lines = new List<Line>();
             if (!api.Configured && customer == null)
             {
@@ -649,6 +652,8 @@ namespace FillOnce
         {
             return customer != null ? new List<Field>(customer.Filled) : new List<Field>();
         }
+
+        Field Current(Field f) { return f == null ? null : FilledList().Find(x => x.Key == f.Key); }
 
         Field FirstFilled()
         {

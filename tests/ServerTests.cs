@@ -185,9 +185,11 @@ namespace FillOnce.Tests
             fx.PairPage("code=" + code + "&phone=" + phone + "&customer=" + id + "&f_first_name=Janet&act=save");
             Assert.True(Ui.Pump(() => Ui.Texts(f).Contains("1 First name Janet")));
             Assert.EndsWith("being filled in…", Ui.Texts(f)[0]);
+            Assert.Equal("Janet", Ui.PageOf(f).NextField.Value);
 
             desk.Delete("/api/sessions/" + id);
             Assert.True(Ui.Pump(() => Ui.Texts(f)[0] == "Follow Motors · Waiting for a customer"));
+            Assert.Null(Ui.PageOf(f).NextField);
 
             desk.Post("/api/sessions/quick", new Dictionary<string, object> { { "text", "first name Ann" } });
             Assert.True(Ui.Pump(() => Ui.Texts(f).Contains("1 First name Ann")));
