@@ -79,7 +79,9 @@ namespace FillOnce
                 if (eq <= 0) continue;
                 string label = line.Substring(0, eq).Trim();
                 string key = Regex.Replace(label.ToLowerInvariant(), "[^a-z0-9]+", "_").Trim('_');
-                s.Fields.Add(new Field { Key = key, Label = label, Type = "text", Value = line.Substring(eq + 1).Trim(), Source = "file" });
+                // A label the matcher takes for a Social Security number gets the ssn type, so it is masked.
+                bool ssn = Matcher.Match(label, new[] { new Field { Key = "ssn" }, new Field { Key = "co_ssn" } }) != null;
+                s.Fields.Add(new Field { Key = key, Label = label, Type = ssn ? "ssn" : "text", Value = line.Substring(eq + 1).Trim(), Source = "file" });
             }
             Customer c = new Customer { Offline = true, DealType = "Offline test values", Status = "offline" };
             c.Sections.Add(s);

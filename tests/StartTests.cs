@@ -49,12 +49,12 @@ namespace FillOnce.Tests
         {
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FillOnceProbe");
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "fields.txt"), "First Name = Jane\nSSN = 123-45-6789\n");
+            File.WriteAllText(Path.Combine(dir, "fields.txt"), "First Name = Jane\nSocial Security # = 123-45-6789\n");
             try
             {
                 var f = Ui.Start("server_url", "", "device_token", "");
                 Assert.True(Ui.Pump(() => Ui.Texts(f).Contains("1 First Name Jane")));
-                Assert.Contains("2 SSN •••-••-6789", Ui.Texts(f));
+                Assert.Contains("2 Social Security # •••-••-6789", Ui.Texts(f));
                 f.Close();
             }
             finally { Directory.Delete(dir, true); }
