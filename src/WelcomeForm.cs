@@ -269,20 +269,19 @@ namespace FillOnce
         }
 
         /// <summary>
-        /// This is raised by main when a practice line is typed out. It records the key even while
-        /// another step is showing, so the result is kept. The UI is only updated when step 1's
-        /// status label exists.
+        /// This is raised by main when a practice line is typed out. It records the key, and ticks
+        /// the step once both are typed, even while another step is showing, so the result is kept.
+        /// The status text is only updated when step 1's status label exists.
         /// </summary>
         void OnPracticeFilled(string key)
         {
             if (key == "p_number") numberDone = true;
             if (key == "p_animal") animalDone = true;
+            if (numberDone && animalDone) { done[1] = true; stepLabels[1].Text = "✓ " + Titles[1]; }
             // practiceStatus is null until step 1 has been built once.
             if (step != 1 || practiceStatus == null) return;
             if (numberDone && animalDone)
             {
-                done[1] = true;
-                stepLabels[1].Text = "✓ " + Titles[1];
                 practiceStatus.Text = "Both pasted. That's it: every line in FillOnce works like that, in any program.\nNext: let your phone do the typing.";
             }
             else

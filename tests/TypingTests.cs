@@ -71,6 +71,11 @@ namespace FillOnce.Tests
             var f = Ui.Start("server_url", "", "device_token", "", "typing", "Unicode", "delay", 0);
             try
             {
+                // The walkthrough has gone on to step 3; its practice step ticks itself all the same.
+                f.ShowWalkthrough();
+                var welcome = Application.OpenForms.OfType<WelcomeForm>().Single();
+                Ui.Child<Button>(welcome, b => b.Text == "Skip for now").PerformClick();
+                Ui.Child<Button>(welcome, b => b.Text == "Next").PerformClick();
                 f.StartPractice("42", "Cat");
                 using (var t = new Target())
                 {
@@ -80,6 +85,8 @@ namespace FillOnce.Tests
                     Hotkey("0");
                     AssertTyped("Cat42\t", t.First);
                 }
+                Assert.NotNull(Ui.Child<Label>(welcome, l => l.Text == "✓ 2  Try it"));
+                welcome.Close();
             }
             finally { f.Close(); }
         }
