@@ -134,7 +134,9 @@ namespace FillOnce
                 }
                 catch (Exception e)
                 {
-                    BeginInvoke((Action)(delegate { err.Text = e.Message; ok.Enabled = true; }));
+                    // Once the dialog is closed there is nothing left to show the answer in.
+                    try { BeginInvoke((Action)(delegate { err.Text = e.Message; ok.Enabled = true; })); }
+                    catch (InvalidOperationException) { }
                 }
             });
         }

@@ -475,13 +475,15 @@ namespace FillOnce
             }
             catch (ApiException ex)
             {
+                // A poll that fails once the window is closed has nothing left to show it in.
                 if (ex.Status == 401)
                 {
                     Log.Write("Server says this desk is disconnected.");
                     api.Token = ""; Config.Set("device_token", ""); Config.Save();
-                    BeginInvoke(new Action(() => { customer = null; Render(); SetStatus("This desk was disconnected. File → Connect to server."); }));
+                    try { BeginInvoke(new Action(() => { customer = null; Render(); SetStatus("This desk was disconnected. File → Connect to server."); })); }
+                    catch (InvalidOperationException) { }
                 }
-                else BeginInvoke(new Action(() => SetStatus(ex.Message)));
+                else try { BeginInvoke(new Action(() => SetStatus(ex.Message))); } catch (InvalidOperationException) { }
             }
             catch (Exception e) { Log.Write("poll: " + e.Message); }
         }

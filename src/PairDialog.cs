@@ -56,8 +56,9 @@ namespace FillOnce
                 catch (Exception ex)
                 {
                     // A failed download replaces the instructions. The code label stays, so the
-                    // phone can still be paired by typing the code.
-                    BeginInvoke(new Action(delegate { how.Text = "Couldn't load the QR image (" + ex.Message + "). Type the code instead."; }));
+                    // phone can still be paired by typing the code. A closed dialog shows nothing.
+                    try { BeginInvoke(new Action(delegate { how.Text = "Couldn't load the QR image (" + ex.Message + "). Type the code instead."; })); }
+                    catch (InvalidOperationException) { }
                 }
             }); };
         }

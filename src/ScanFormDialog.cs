@@ -208,11 +208,18 @@ namespace FillOnce
                 }
                 catch (Exception e)
                 {
-                    BeginInvoke((Action)(delegate
+                    // Once the dialog is closed there is nothing left to show the answer in.
+                    try
                     {
-                        status.Text = e.Message;
-                        scan.Enabled = true;
-                    }));
+                        BeginInvoke((Action)(delegate
+                        {
+                            status.Text = e.Message;
+                            scan.Enabled = true;
+                        }));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 }
             });
         }
@@ -266,11 +273,18 @@ namespace FillOnce
                 }
                 catch (Exception e)
                 {
-                    BeginInvoke((Action)(delegate
+                    // Once the dialog is closed there is nothing left to show the answer in.
+                    try
                     {
-                        status.Text = e.Message;
-                        save.Enabled = true;
-                    }));
+                        BeginInvoke((Action)(delegate
+                        {
+                            status.Text = e.Message;
+                            save.Enabled = true;
+                        }));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 }
             });
         }

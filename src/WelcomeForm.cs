@@ -219,8 +219,9 @@ namespace FillOnce
                     catch (Exception ex)
                     {
                         // On any failure the server's or network's message is shown and the button
-                        // is enabled again so the user can retry.
-                        BeginInvoke(new Action(delegate { err.Text = ex.Message; signIn.Enabled = true; }));
+                        // is enabled again so the user can retry. A closed walkthrough shows nothing.
+                        try { BeginInvoke(new Action(delegate { err.Text = ex.Message; signIn.Enabled = true; })); }
+                        catch (InvalidOperationException) { }
                     }
                 });
             }, true);
@@ -344,7 +345,9 @@ namespace FillOnce
                 }
                 catch (Exception ex)
                 {
-                    BeginInvoke(new Action(delegate { if (phoneStatus != null) phoneStatus.Text = "Couldn't load the pairing code: " + ex.Message; }));
+                    // Once the walkthrough is closed there is nothing left to show the answer in.
+                    try { BeginInvoke(new Action(delegate { if (phoneStatus != null) phoneStatus.Text = "Couldn't load the pairing code: " + ex.Message; })); }
+                    catch (InvalidOperationException) { }
                 }
             });
         }

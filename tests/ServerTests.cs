@@ -7,7 +7,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,6 +38,30 @@ namespace FillOnce.Tests
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             return port;
+        }
+
+        // A server that answers each request, with one scanned field, only once go is set.
+        public static string Held(ManualResetEvent go)
+        {
+            string url = "http://127.0.0.1:" + FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    var ctx = listener.GetContext();
+                    new Thread(() =>
+                    {
+                        go.WaitOne();
+                        byte[] body = Encoding.UTF8.GetBytes("{\"fields\":[{\"label\":\"Late\",\"type\":\"text\"}]}");
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        ctx.Response.Close();
+                    }) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+            return url;
         }
 
         // A dealership made on the /start page, as a person does: its join code.
@@ -103,6 +129,63 @@ namespace FillOnce.Tests
 
             var mirror = connect((d, t) => t[1].Text = J.Str(me, "pair_code"));
             Assert.Equal(J.Str(me, "pair_code"), J.Str(Me(mirror.ServerUrl, mirror.Token), "pair_code"));
+        }
+
+        // Each dialog is closed while its request still runs; the late answer used to end the program.
+        [Fact]
+        public void ClosingADialogWhileItsRequestRunsLeavesTheProgramUp()
+        {
+            var go = new ManualResetEvent(false);
+            string held = ServerFixture.Held(go);
+            var slow = new Api { BaseUrl = held, Token = "tok" };
+            var f = Ui.Start("server_url", held, "device_token", "");
+            Action<Form, string> clickAndClose = (d, button) =>
+            {
+                Ui.Child<Button>(d, b => b.Text == button).PerformClick();
+                Ui.Pump(() => false, 300);
+                d.Close();
+            };
+            f.ShowWalkthrough();
+            var welcome = Application.OpenForms.OfType<WelcomeForm>().Single();
+            Ui.Child<TextBox>(welcome, t => true).Text = "ABCDEFGH";
+            clickAndClose(welcome, "Sign in");
+
+            var connect = new ConnectDialog(held);
+            connect.Show();
+            connect.Controls.OfType<TextBox>().ToArray()[1].Text = "ABCDEFGH";
+            clickAndClose(connect, "Connect");
+
+            var quick = new QuickEntryDialog(slow);
+            quick.Show();
+            Ui.Child<TextBox>(quick, t => t.Multiline).Text = "first name Jane";
+            clickAndClose(quick, "Create customer");
+
+            var scan = new ScanFormDialog(slow, f);
+            scan.Show();
+            clickAndClose(scan, "Scan the screen now");
+
+            var answered = new Api { BaseUrl = ServerFixture.Held(new ManualResetEvent(true)) };
+            var save = new ScanFormDialog(answered, f);
+            save.Show();
+            Ui.Child<Button>(save, b => b.Text == "Scan the screen now").PerformClick();
+            Assert.True(Ui.Pump(() => Ui.Child<CheckedListBox>(save, l => true).Items.Count > 0));
+            answered.BaseUrl = held;
+            Ui.Child<TextBox>(save, t => true).Text = "Late form";
+            clickAndClose(save, "Save as deal type");
+
+            var pair = new PairDialog(slow, new Dictionary<string, object> { { "pair_code", "ABCDEFGH" }, { "pair_url", held + "/pair?code=ABCDEFGH" } });
+            pair.Show();
+            Ui.Pump(() => false, 300);
+            pair.Close();
+
+            f.ApplyConnection(held, "tok");
+            f.ShowWalkthrough();
+            welcome = Application.OpenForms.OfType<WelcomeForm>().Single();
+            clickAndClose(welcome, "Next");
+
+            go.Set();
+            Ui.Pump(() => false, 2000);
+            f.Close();
         }
 
         [Fact]
