@@ -516,7 +516,8 @@ namespace FillOnce
             string id = customer.Id;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                try { api.Delete("/api/sessions/" + id); } catch (Exception e) { Log.Write("delete: " + e.Message); }
+                try { api.Delete("/api/sessions/" + id); }
+                catch (Exception e) { Log.Write("delete: " + e.Message); BeginInvoke(new Action(() => SetStatus("Couldn't delete: " + e.Message))); return; }
                 BeginInvoke(new Action(() => { customer = null; lastVersion = -1; Render(); }));
             });
         }
@@ -752,7 +753,8 @@ namespace FillOnce
                 foreach (Field f in filled) sb.AppendLine(f.Label + ": " + f.TypedValue);
                 sb.AppendLine();
             }
-            try { Clipboard.SetText(sb.ToString().Trim()); SetStatus("Copied everything."); } catch { }
+            try { Clipboard.SetText(sb.ToString().Trim()); SetStatus("Copied everything."); }
+            catch (Exception e) { SetStatus("Couldn't copy: " + e.Message); }
         }
 
         void ResetNext() { page.NextField = FirstFilled(); page.Invalidate(); }

@@ -142,6 +142,14 @@ namespace FillOnce
                     }
                 }
             }
+            catch (Exception e)
+            {
+                // A capture that fails, as while the session is locked, is shown, and the button
+                // works again.
+                status.Text = e.Message;
+                scan.Enabled = true;
+                return;
+            }
             finally
             {
                 // Runs even if the capture throws, so the windows never stay invisible.

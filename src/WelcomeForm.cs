@@ -101,9 +101,9 @@ namespace FillOnce
             // previous step are cleared. Per-step state that must survive lives in fields such as
             // done, numberDone and animalDone.
             step = i;
-            // The phone poll only runs while step 2 is on screen. BuildPhone starts a new timer
-            // each time the step is shown.
-            if (phoneTimer != null) phoneTimer.Stop();
+            // The phone poll only runs while step 2 is on screen. Leaving it disposes the timer,
+            // and BuildPhone starts a new one each time the step is shown.
+            if (phoneTimer != null) phoneTimer.Dispose();
             content.Controls.Clear();
             for (int j = 0; j < 4; j++)
             {
